@@ -17,7 +17,7 @@ namespace Beaver.Mqtt
         {
             if (mqttClient == null)
             {
-                mqttClient = new MqttClient("mqtt.broker.example", 1883, false,null, null, 0);
+                mqttClient = new MqttClient(Environment.GetEnvironmentVariable("MQTT_BROKER_HOST") ?? "mqtt.broker.example", 1883, false,null, null, 0);
             }
         }
         public virtual void Connect(string clientId, string username, string password)
