@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Beaver.Mqtt;
 using Xunit;
@@ -43,6 +45,22 @@ public class MqttTests
 
         publisher.Disconnect();
         subscriber.Disconnect();
+    }
+
+    [Fact]
+    public void ConnectSendsNothingToThePlainPort()
+    {
+        var plain = new TcpListener(IPAddress.Loopback, 1883);
+        plain.Start();
+        try
+        {
+            Connected(null).Disconnect();
+            Assert.False(plain.Pending(), "the client connected without TLS");
+        }
+        finally
+        {
+            plain.Stop();
+        }
     }
 
     [Fact]

@@ -17,7 +17,7 @@ namespace Beaver.Mqtt
         {
             if (mqttClient == null)
             {
-                mqttClient = new MqttClient(Environment.GetEnvironmentVariable("MQTT_BROKER_HOST") ?? "mqtt.broker.example", 1883, false,null, null, 0);
+                mqttClient = new MqttClient(Environment.GetEnvironmentVariable("MQTT_BROKER_HOST") ?? "mqtt.broker.example", 8883, true,null, null, MqttSslProtocols.TLSv1_2);
             }
         }
         public virtual void Connect(string clientId, string username, string password)

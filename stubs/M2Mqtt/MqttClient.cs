@@ -2,6 +2,7 @@
 // Beaver.Mqtt.MqttClientService calls, handing the work on to the MQTTnet client.
 using System;
 using System.Buffers;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using MQTTnet;
@@ -12,7 +13,8 @@ namespace uPLibrary.Networking.M2Mqtt
 {
     public enum MqttSslProtocols
     {
-        None
+        None,
+        TLSv1_2
     }
 
     public class MqttClient
@@ -21,6 +23,7 @@ namespace uPLibrary.Networking.M2Mqtt
         readonly string brokerHostName;
         readonly int brokerPort;
         readonly bool secure;
+        readonly MqttSslProtocols sslProtocol;
         volatile bool closedByClient;
 
         /// <summary>
@@ -36,6 +39,7 @@ namespace uPLibrary.Networking.M2Mqtt
             this.brokerHostName = brokerHostName;
             this.brokerPort = brokerPort;
             this.secure = secure;
+            this.sslProtocol = sslProtocol;
             client.ApplicationMessageReceivedAsync += e =>
             {
                 MqttMsgPublishReceived?.Invoke(this, new MqttMsgPublishEventArgs(e.ApplicationMessage.Topic, e.ApplicationMessage.Payload.ToArray()));
@@ -63,7 +67,7 @@ namespace uPLibrary.Networking.M2Mqtt
                 .WithCleanSession(cleanSession)
                 .WithKeepAlivePeriod(TimeSpan.FromSeconds(keepAlivePeriod));
             if (secure)
-                options.WithTlsOptions(tls => tls.UseTls());
+                options.WithTlsOptions(tls => tls.UseTls().WithSslProtocols(sslProtocol == MqttSslProtocols.TLSv1_2 ? SslProtocols.Tls12 : SslProtocols.None));
             client.ConnectAsync(options.Build()).GetAwaiter().GetResult();
         }
 
