@@ -42,9 +42,9 @@ namespace Beaver.Mqtt
 
         void MqttClient_MqttMsgPublishReceived(object sender, MqttMsgPublishEventArgs e)
         {
-            var t = Encoding.UTF8.GetString(e.Message);
+            var text = Encoding.UTF8.GetString(e.Message);
 
-            if (HandleReceivedMessage != null) { HandleReceivedMessage(e.Topic, t); } 
+            if (HandleReceivedMessage != null) { HandleReceivedMessage(e.Topic, text); } 
         }
 
         void MqttClient_ConnectionClosed(object sender, EventArgs e)
