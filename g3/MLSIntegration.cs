@@ -16,8 +16,7 @@ namespace g3
             int desiredK = 40,
             double radiusEstimate = -1)
         {
-            Func<Vector3d, IList<QuadraticMLSSample>> clo = (Vector3d q) => scanQuery.Gather(q, desiredK, radiusEstimate);
-            return new QuadraticMLSProjectionTarget(clo, settings ?? new QuadraticMLSFitSettings { K = desiredK });
+            return new QuadraticMLSProjectionTarget(q => scanQuery.Gather(q, desiredK, radiusEstimate), settings ?? new QuadraticMLSFitSettings { K = desiredK });
         }
     }
 }
