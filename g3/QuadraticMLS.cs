@@ -253,7 +253,7 @@ namespace g3
 
         static void PlaneToTheta(in Vector3d point, in Vector3d normal, double[] theta)
         {
-            for (int i = 0; i < 10; ++i) theta[i] = 0.0;
+            for (int i = 0; i < ParamCount; ++i) theta[i] = 0.0;
             // F(x) ~ n·(x - point) -> encode as linear terms with quadratic coefficients zero
             Vector3d nn = normal;
             double len = nn.Length;
